@@ -14,7 +14,7 @@ namespace Aldario.Common.SerialPorts
         {
             var result = new List<string>(SerialPort.GetPortNames());
             // Walks backwards so RemoveAt does not shift entries still to be checked; names
-            // without a numeric "COM" suffix, and every copy of a repeated name, are dropped.
+            // without a numeric "COM" suffix, and all but the first copy of a repeated name, are dropped.
             for (int i = result.Count - 1; i >= 0; i--)
             {
                 if ((result[i] == null) || (!result[i].ToLower().StartsWith("com")) || (!Int32.TryParse(result[i].Substring(3), out int countResult)) ||
