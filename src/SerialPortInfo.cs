@@ -81,6 +81,7 @@ namespace Aldario.Common.SerialPorts
             #region Fields
 
             private static Dictionary<string, string> _friendlyNameCache;
+            private static readonly object _friendlyNameCacheLock = new object();
 
             #endregion
 
@@ -92,7 +93,10 @@ namespace Aldario.Common.SerialPorts
 
             private static void UsbSerialPlugDetector_ComPortsChanged(object sender, EventArgs e)
             {
-                _friendlyNameCache.Clear();
+                lock (_friendlyNameCacheLock)
+                {
+                    _friendlyNameCache.Clear();
+                }
             }
 
             /// <summary>
@@ -106,12 +110,21 @@ namespace Aldario.Common.SerialPorts
                     _friendlyNameCache = new Dictionary<string, string>();
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2",
                         "SELECT * FROM Win32_PnPEntity"))
+                    using (ManagementObjectCollection managementObjects = searcher.Get())
                     {
-                        var managementbaseObjectsList = searcher.Get().Cast<ManagementBaseObject>().ToList();
-                        foreach (var comPortName in _comPortInfo.GetAvailableComPorts())
+                        var managementbaseObjectsList = managementObjects.Cast<ManagementBaseObject>().ToList();
+                        try
                         {
-                            _friendlyNameCache.Add(comPortName,
-                                determineSerialPortNameFromWMI(comPortName, managementbaseObjectsList));
+                            foreach (var comPortName in _comPortInfo.GetAvailableComPorts())
+                            {
+                                _friendlyNameCache.Add(comPortName,
+                                    determineSerialPortNameFromWMI(comPortName, managementbaseObjectsList));
+                            }
+                        }
+                        finally
+                        {
+                            // Releases the WMI object behind each device.
+                            managementbaseObjectsList.ForEach(managementBaseObject => managementBaseObject.Dispose());
                         }
                     }
                 }
@@ -144,25 +157,29 @@ namespace Aldario.Common.SerialPorts
 
             public static String GetFriendlyName(string serialPortName)
             {
-                // A name not yet in the cache triggers a full WMI rebuild before the lookup.
-                if ((_friendlyNameCache == null) || (!_friendlyNameCache.ContainsKey(serialPortName)))
+                // The detector clears the cache from its own thread, so every use of it is locked.
+                lock (_friendlyNameCacheLock)
                 {
-                    rebuildCache();
-                }
+                    // A name not yet in the cache triggers a full WMI rebuild before the lookup.
+                    if ((_friendlyNameCache == null) || (!_friendlyNameCache.ContainsKey(serialPortName)))
+                    {
+                        rebuildCache();
+                    }
 
-                // Stores an empty description for a name that is still not found, so later calls
-                // do not query WMI again for it.
-                if (!_friendlyNameCache.ContainsKey(serialPortName))
-                {
-                    _friendlyNameCache.Add(serialPortName, string.Empty);
-                }
+                    // Stores an empty description for a name that is still not found, so later calls
+                    // do not query WMI again for it.
+                    if (!_friendlyNameCache.ContainsKey(serialPortName))
+                    {
+                        _friendlyNameCache.Add(serialPortName, string.Empty);
+                    }
 
-                if (!_friendlyNameCache.ContainsKey(serialPortName))
-                {
-                    return string.Empty;
-                }
+                    if (!_friendlyNameCache.ContainsKey(serialPortName))
+                    {
+                        return string.Empty;
+                    }
 
-                return _friendlyNameCache[serialPortName];
+                    return _friendlyNameCache[serialPortName];
+                }
             }
 
         }

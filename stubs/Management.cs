@@ -1,5 +1,6 @@
 // Stand-in for Windows' WMI (System.Management): every query answers from the device table
 // (PnpDevices), and the event watcher raises an event whenever that table changes.
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -17,6 +18,32 @@ namespace System.Management
         }
 
         public object this[string propertyName] => _properties[propertyName];
+
+        public void Dispose()
+        {
+        }
+    }
+
+    /// <summary>
+    /// The devices that one query found.
+    /// </summary>
+    public class ManagementObjectCollection : IEnumerable, IDisposable
+    {
+        private readonly List<ManagementBaseObject> _objects;
+
+        internal ManagementObjectCollection(List<ManagementBaseObject> objects)
+        {
+            _objects = objects;
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return _objects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+        }
     }
 
     /// <summary>
@@ -28,14 +55,14 @@ namespace System.Management
         {
         }
 
-        public List<ManagementBaseObject> Get()
+        public ManagementObjectCollection Get()
         {
-            return PnpDevices.Read().Select(device => new ManagementBaseObject(new Dictionary<string, object>
+            return new ManagementObjectCollection(PnpDevices.Read().Select(device => new ManagementBaseObject(new Dictionary<string, object>
             {
                 // Windows captions a port device as "USB Serial Port (COM3)".
                 ["Caption"] = $"{device.Value} ({device.Key})",
                 ["Description"] = device.Value
-            })).ToList();
+            })).ToList());
         }
 
         public void Dispose()

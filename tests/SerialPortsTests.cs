@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Aldario.Common.SerialPorts.Tests
@@ -47,6 +48,18 @@ namespace Aldario.Common.SerialPorts.Tests
 
             Assert.Equal(new[] { "COM1: Communications Port", "COM2", "COM10: USB Serial Port" }, serialPortInfos.Select(s => s.FullName));
             Assert.Equal(10, serialPortInfos[2].GetComPortNumber());
+
+            // Threads reading at once, each asking first for a port that is not plugged in, which
+            // rebuilds the cache under the others.
+            var readers = Enumerable.Range(0, 4).Select(reader => Task.Factory.StartNew(() =>
+            {
+                for (var i = 0; i < 500; i++)
+                {
+                    Assert.Equal(string.Empty, new SerialPortInfo($"COM{100 + reader * 500 + i}").FriendlyName);
+                    Assert.Equal("Communications Port", new SerialPortInfo("COM1").FriendlyName);
+                }
+            }, TaskCreationOptions.LongRunning));
+            Task.WaitAll(readers.ToArray());
         }
 
         [Fact]
