@@ -89,7 +89,6 @@ namespace Aldario.Common.SerialPorts
         {
             try
             {
-                var watcher = new ManagementOperationObserver();
                 WqlEventQuery queryUsb;
 
                 var scope = new ManagementScope(@"root\CIMV2");

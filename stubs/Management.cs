@@ -84,10 +84,6 @@ namespace System.Management
         public ConnectionOptions Options { get; } = new ConnectionOptions();
     }
 
-    public class ManagementOperationObserver
-    {
-    }
-
     public class WqlEventQuery
     {
         public string EventClassName { get; set; }
