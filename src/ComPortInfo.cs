@@ -17,7 +17,7 @@ namespace Aldario.Common.SerialPorts
             // without a numeric "COM" suffix, and all but the first copy of a repeated name, are dropped.
             for (int i = result.Count - 1; i >= 0; i--)
             {
-                if ((result[i] == null) || (!result[i].ToLower().StartsWith("com")) || (!Int32.TryParse(result[i].Substring(3), out int countResult)) ||
+                if ((result[i] == null) || (!result[i].ToLower().StartsWith("com")) || (!Int32.TryParse(result[i].Substring(3), out _)) ||
                     (result.FindAll((s => result[i].Equals(s))).Count > 1))
                 {
                     result.RemoveAt(i);
